@@ -22,3 +22,18 @@ public sealed class FeatureFlagsTraits
     [JsonPropertyName("winAppBuildNumber")]
     public required string WinAppBuildNumber { get; init; }
 }
+
+public sealed class FeatureFlagsUser
+{
+    [JsonPropertyName("key")]
+    public required string Key { get; init; }
+
+    [JsonPropertyName("email")]
+    public string? Email { get; init; }
+
+    [JsonPropertyName("name")]
+    public string? Name { get; init; }
+
+    [JsonPropertyName("avatar")]
+    public string? Avatar { get; init; }
+}

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Melrilia.Core.Formats;
 
 namespace Melrilia.Core.Models;
 

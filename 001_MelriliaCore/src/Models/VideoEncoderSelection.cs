@@ -1,6 +1,3 @@
-using Melrilia.Core.Diagnostics;
-using Melrilia.Core.Paths;
-
 namespace Melrilia.Core.Models;
 
 public enum VideoEncoderSelection
@@ -9,7 +6,7 @@ public enum VideoEncoderSelection
     /// First member, so an unset or default value means Auto.
     /// </summary>
     Auto,
-    HevcHardware,
-    H264Hardware,
+    Hevc,
+    H264,
     Software,
 }

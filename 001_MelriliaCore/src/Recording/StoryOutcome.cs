@@ -20,12 +20,12 @@ internal static class StoryOutcome
     private static (StoryTarget Target, string? QuickUrl) ResolveIgnoringPending(
         SessionOutcome outcome, bool quickMode, StoryTarget sessionTarget, StoryInfo? story, string rootUrl)
     {
-        // Stopped and Cancelled keep the session's target and open no page; Failed falls back to a
+        // Discarded and Refused keep the session's target and open no page; Failed falls back to a
         // new story. Any other outcome goes on to the saved story.
         switch (outcome)
         {
-            case SessionOutcome.Stopped:
-            case SessionOutcome.Cancelled:
+            case SessionOutcome.Discarded:
+            case SessionOutcome.Refused:
                 return (sessionTarget, null);
             case SessionOutcome.Failed:
                 return (new StoryTarget.New(), null);

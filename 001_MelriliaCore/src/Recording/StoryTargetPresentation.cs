@@ -45,7 +45,7 @@ public static class StoryTargetPresentation
         var shows = state switch
         {
             RecordingState.Recording or RecordingState.Paused => false,
-            RecordingState.Finishing                          => target is not StoryTarget.ReplaceClip,
+            RecordingState.Stopping or RecordingState.Saving  => target is not StoryTarget.ReplaceClip,
             _                                                 => target is StoryTarget.AddClip,
         };
         // The preview is offered only when idle, and never without the plus icon.
