@@ -1,0 +1,69 @@
+// Stand-in for RecordKit's device sources: one display, one microphone, one camera and one
+// system-audio device, plus the top-level windows it is told about (added to Windows.Current).
+using System.Collections.ObjectModel;
+using System.Drawing;
+using Microsoft.Extensions.Logging;
+using Microsoft.UI.Dispatching;
+
+namespace RecordKit.Sources;
+
+public sealed class RKSources
+{
+    private readonly ILogger<RKSources> _logger;
+
+    private RKSources(ILogger<RKSources> logger)
+    {
+        _logger = logger;
+    }
+
+    public RKDeviceList<RKMicrophone> Microphones { get; } = new();
+    public RKDeviceList<RKCamera> Cameras { get; } = new();
+    public RKDeviceList<RKDisplay> Displays { get; } = new();
+    public RKDeviceList<RKWindow> Windows { get; } = new();
+    public RKDeviceList<RKSystemAudio> SystemAudio { get; } = new();
+
+    /// <summary>
+    /// The stand-in watches no devices, so nothing is marshalled to the dispatcher queue or tied
+    /// to the window.
+    /// </summary>
+    public static RKSources CreateForApp(DispatcherQueue dispatcherQueue, ILoggerFactory loggerFactory, nint hwnd) =>
+        new(loggerFactory.CreateLogger<RKSources>());
+
+    /// <summary>Fills the device lists; calling it again resets them.</summary>
+    public Task InitializeAsync()
+    {
+        Fill(Microphones, new RKMicrophone { Id = "standin-mic", Name = "Microphone", Endpoint = "Stand-in input" });
+        Fill(Cameras, new RKCamera { Id = "standin-camera", Name = "Camera" });
+        Fill(Displays, new RKDisplay
+        {
+            Id = 1,
+            SerialNumber = "STANDIN-1",
+            Name = "Display 1",
+            Bounds = new Rectangle(0, 0, 1920, 1080),
+        });
+        Fill(SystemAudio, new RKSystemAudio { Id = "standin-speakers", Name = "Speakers" });
+        _logger.LogInformation("Stand-in sources ready: 1 display, 1 microphone, 1 camera, {Windows} window(s)",
+            Windows.Current.Count);
+        return Task.CompletedTask;
+    }
+
+    private static void Fill<T>(RKDeviceList<T> list, T device) where T : class
+    {
+        list.Current.Clear();
+        list.Current.Add(device);
+    }
+}
+
+/// <summary>The devices of one kind that are present now.</summary>
+public sealed class RKDeviceList<T> where T : class
+{
+    public ObservableCollection<T> Current { get; } = new();
+
+    // Set by RKUserPreferred: picks from the present devices by the user's order.
+    internal Func<IEnumerable<T>, T?>? PickPreferred { get; set; }
+
+    /// <summary>
+    /// The user's most preferred device that is present, else the first present one.
+    /// </summary>
+    public T? GetPreferred() => PickPreferred?.Invoke(Current) ?? Current.FirstOrDefault();
+}
