@@ -10,7 +10,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using RecordKit.Audio;
 using RecordKit.Recorders.Camera;
 using RecordKit.Sources;
 using Windows.Graphics;
@@ -19,8 +18,6 @@ using Melrilia.Core;
 using Melrilia.Core.Models;
 using Melrilia.Services;
 using Melrilia.Services.DisplayHighlight;
-using Melrilia.Services.Recording;
-using Melrilia.Services.Updates;
 using Melrilia.Views;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
@@ -555,7 +552,7 @@ namespace Melrilia
                 if (e.Key == VirtualKey.Escape)
                 {
                     e.Handled = true;
-                    HideBrowserFallback(returnFocus: true);
+                    HideBrowserFallback();
                 }
                 return;
             }

@@ -15,26 +15,15 @@ using Microsoft.Web.WebView2.Core;
 using Melrilia.Core.Configuration;
 using Melrilia.Core.Models;
 using Melrilia.Core.Services;
-using Melrilia.Core.Utilities;
-using Melrilia.Core.ViewModels;
-using Melrilia.Core.Interop;
-using Melrilia.Helpers;
 using Melrilia.Services;
 using Windows.Graphics;
 using Windows.UI;
 using Uri = System.Uri;
 using Windows.ApplicationModel.DataTransfer;
 using Microsoft.Win32;
-using Melrilia.Services.Updates;
 using Composition = Microsoft.UI.Composition;
 using Microsoft.UI.Xaml.Hosting;
 using Velopack.Sources;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Gdi;
-using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.UI.Xaml;
-using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.UI.Xaml.Documents;
 
 namespace Melrilia;
@@ -146,7 +135,7 @@ public sealed partial class MainWindow : Window
 
     #region Deep Links
 
-    private async Task HandleDeepLinkAsync(string url)
+    internal async Task HandleDeepLinkAsync(string url)
     {
         var action = ProtocolHandler.Parse(url);
         // Links that don't parse are ignored without bringing the window forward.

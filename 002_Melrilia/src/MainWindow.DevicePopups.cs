@@ -179,12 +179,6 @@ public sealed partial class MainWindow : Window
             _blockingBrowserLaunch = 0;
     }
 
-    private async void SignUpButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (_authService == null) return;
-        await OpenInBrowserAsync(_authService.SignupUrl);
-    }
-
     private async void LoginButton_Click(object sender, RoutedEventArgs e)
     {
         if (_authService == null) return;
@@ -375,8 +369,8 @@ public sealed partial class MainWindow : Window
 
     private void UpdateCursorModeUI(Melrilia.Core.Models.CursorMode mode)
     {
-        var isHidden = mode == Melrilia.Core.Models.CursorMode.Hidden;
-        var isAnimated = mode == Melrilia.Core.Models.CursorMode.Animated;
+        var isHidden = mode == Melrilia.Core.Models.CursorMode.Hide;
+        var isAnimated = mode == Melrilia.Core.Models.CursorMode.Animate;
 
         CursorModeIconHide.Visibility = isHidden ? Visibility.Visible : Visibility.Collapsed;
         CursorModeIconAnimate.Visibility = isAnimated ? Visibility.Visible : Visibility.Collapsed;
@@ -384,7 +378,7 @@ public sealed partial class MainWindow : Window
         CursorModeIconShow.Visibility = (isHidden || isAnimated) ? Visibility.Collapsed : Visibility.Visible;
 
         CursorModeHide.IsChecked = isHidden;
-        CursorModeShow.IsChecked = mode == Melrilia.Core.Models.CursorMode.Shown;
+        CursorModeShow.IsChecked = mode == Melrilia.Core.Models.CursorMode.Show;
         CursorModeAnimate.IsChecked = isAnimated;
     }
 
@@ -561,30 +555,6 @@ public sealed partial class MainWindow : Window
         await ShowReleaseNotesAsync(_pendingNotesHtml);
     }
 
-    private async System.Threading.Tasks.Task ShowReleaseNotesAsync(string html)
-    {
-        var notesView = new Microsoft.UI.Xaml.Controls.WebView2
-        {
-            MinWidth = 500,
-            MinHeight = 400
-        };
-        // The HTML is loaded only after the WebView2 is in the tree and its core is ready, because
-        // NavigateToString needs a CoreWebView2.
-        notesView.Loaded += async (s, args) =>
-        {
-            await notesView.EnsureCoreWebView2Async();
-            notesView.NavigateToString(html);
-        };
-        var dialog = new ContentDialog
-        {
-            Title = "What's new",
-            Content = notesView,
-            CloseButtonText = "Close",
-            XamlRoot = Content.XamlRoot
-        };
-        await dialog.ShowAsync();
-    }
-
     private void DevSimulateUpdate_Click(object sender, RoutedEventArgs e)
     {
     }
@@ -692,7 +662,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void AccountMenuItem_Click(object sender, RoutedEventArgs e)
+    private async void AccountButton_Click(object sender, RoutedEventArgs e)
     {
         // Try loading profile if we have a token
         if (!string.IsNullOrEmpty(_authService?.Token))

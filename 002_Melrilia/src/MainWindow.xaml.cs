@@ -404,7 +404,7 @@ public sealed partial class MainWindow : Window
 
         // Per-recording warning flags reset only on the first transition into Recording; resuming
         // from Paused keeps them, so warnings already shown are not shown again.
-        if (state == RecordingState.Recording && _previousState is RecordingState.Pending or RecordingState.Countdown)
+        if (state == RecordingState.Recording && _previousState is RecordingState.Starting or RecordingState.Countdown)
         {
             _recordingStartedAt = DateTime.UtcNow;
             _everDetectedMicSound = false;
@@ -711,7 +711,7 @@ public sealed partial class MainWindow : Window
         StatusText.Text = _recorder.State switch
         {
             RecordingState.Idle => "Ready",
-            RecordingState.Pending => "Starting...",
+            RecordingState.Starting => "Starting...",
             RecordingState.Countdown => "",
             RecordingState.Recording => "",
             RecordingState.Paused => "Paused",

@@ -12,12 +12,12 @@ public static class HotkeyDisplay
   /// </summary>
   public static string ActionLabel( HotkeyAction action ) => action switch
   {
-    HotkeyAction.ToggleRecording => "Start / stop recording",
-    HotkeyAction.TogglePause => "Pause / resume recording",
-    HotkeyAction.CancelRecording => "Cancel recording",
-    HotkeyAction.RestartRecording => "Restart recording",
-    HotkeyAction.OpenNotes => "Open speaker notes",
-    HotkeyAction.PreviewVideo => "Preview video",
+    HotkeyAction.StartStop => "Start / stop recording",
+    HotkeyAction.PauseResume => "Pause / resume recording",
+    HotkeyAction.Cancel => "Cancel recording",
+    HotkeyAction.Restart => "Restart recording",
+    HotkeyAction.SpeakerNotes => "Open speaker notes",
+    HotkeyAction.Preview => "Preview video",
     _ => action.ToString(),
   };
 

@@ -186,7 +186,7 @@ public sealed partial class KeyboardShortcutRecorder : UserControl
         if (IsDown(VirtualKey.Control)) modifiers |= HotkeyModifiers.Control;
         if (IsDown(VirtualKey.Menu)) modifiers |= HotkeyModifiers.Alt;
         if (IsDown(VirtualKey.Shift)) modifiers |= HotkeyModifiers.Shift;
-        if (IsDown(VirtualKey.LeftWindows) || IsDown(VirtualKey.RightWindows)) modifiers |= HotkeyModifiers.Windows;
+        if (IsDown(VirtualKey.LeftWindows) || IsDown(VirtualKey.RightWindows)) modifiers |= HotkeyModifiers.Win;
         return modifiers;
     }
 

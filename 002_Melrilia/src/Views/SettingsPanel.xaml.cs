@@ -373,7 +373,7 @@ public sealed partial class SettingsPanel : UserControl
         if (sender is not KeyboardShortcutRecorder recorder)
             return;
 
-        // The returned list is read as the actions whose hotkeys were reapplied. If it contains
+        // The returned list holds the actions whose hotkeys could not be registered. If it contains
         // this recorder's action, the combination was taken elsewhere.
         var activeActions = ReapplyHotkeysRequested?.Invoke();
         if (activeActions is not null && activeActions.Contains(recorder.Action))
