@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
     private readonly GlobalHotkeyManager? _hotkeyManager;
     private readonly SemaphoreSlim _quickModeSyncGate = new(1, 1);
     // Native code holds only a pointer to this delegate; the field keeps it from being collected.
-    private readonly SubclassProc _minMaxProc;
+    private readonly NativeMethods.SubclassProc _minMaxProc;
     private DisplayHighlightService? _displayHighlight;
 
     // Window and mini mode
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
 
         var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
         _minMaxProc = MinMaxProc;
-        if (!SetWindowSubclass(hwnd, _minMaxProc, MinMaxSubclassId, 0))
+        if (!NativeMethods.SetWindowSubclass(hwnd, _minMaxProc, MinMaxSubclassId, 0))
             _logger.LogWarning("Could not subclass the window; its height limits will not apply");
         RestoreWindowFrame();
 
@@ -273,7 +273,7 @@ public sealed partial class MainWindow : Window
     // resizes the window.
     private nint MinMaxProc(nint hwnd, uint msg, nuint wParam, nint lParam, nuint subclassId, nuint refData)
     {
-        var result = DefSubclassProc(hwnd, msg, wParam, lParam);
+        var result = NativeMethods.DefSubclassProc(hwnd, msg, wParam, lParam);
         if (msg == WM_GETMINMAXINFO)
         {
             var scale = GetDpiForWindow(hwnd) / 96.0;
@@ -761,8 +761,6 @@ public sealed partial class MainWindow : Window
         public NativePoint MaxTrackSize;
     }
 
-    private delegate nint SubclassProc(nint hwnd, uint msg, nuint wParam, nint lParam, nuint subclassId, nuint refData);
-
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(nint hWnd, int nCmdShow);
 
@@ -771,12 +769,6 @@ public sealed partial class MainWindow : Window
 
     [DllImport("user32.dll")]
     private static extern bool MessageBeep(uint uType);
-
-    [DllImport("comctl32.dll")]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint subclassId, nuint refData);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint msg, nuint wParam, nint lParam);
 
     #endregion
 }

@@ -5,7 +5,7 @@ namespace Melrilia;
 
 /// <summary>
 /// user32/gdi32/kernel32 calls for the display-highlight overlay windows: a layered popup per
-/// display, painted from a 32-bit DIB with per-pixel alpha.
+/// display, painted from a 32-bit DIB with per-pixel alpha; and the comctl32 window subclass calls.
 /// </summary>
 internal static class NativeMethods
 {
@@ -227,4 +227,18 @@ internal static class NativeMethods
         logger.LogInformation("{Context}: excluded from screen capture", context);
         return true;
     }
+
+    // Window subclassing, shared by the main window's size limits and the hotkey manager.
+    public delegate nint SubclassProc(nint hwnd, uint msg, nuint wParam, nint lParam, nuint subclassId, nuint refData);
+
+    [DllImport("comctl32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool SetWindowSubclass(nint hWnd, SubclassProc pfnSubclass, nuint uIdSubclass, nuint dwRefData);
+
+    [DllImport("comctl32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool RemoveWindowSubclass(nint hWnd, SubclassProc pfnSubclass, nuint uIdSubclass);
+
+    [DllImport("comctl32.dll")]
+    public static extern nint DefSubclassProc(nint hWnd, uint uMsg, nuint wParam, nint lParam);
 }

@@ -22,7 +22,7 @@ public sealed class GlobalHotkeyManager : IDisposable
     private readonly FeatureFlagsService _featureFlags;
     private readonly ILogger<GlobalHotkeyManager> _logger;
     // Native code holds only a pointer to this delegate; the field keeps it from being collected.
-    private readonly SubclassProc _subclassProc;
+    private readonly NativeMethods.SubclassProc _subclassProc;
     private readonly HashSet<HotkeyAction> _registered = new();
     private readonly bool _subclassed;
     private bool _disposed;
@@ -40,7 +40,7 @@ public sealed class GlobalHotkeyManager : IDisposable
         _featureFlags = featureFlags;
         _logger = logger;
         _subclassProc = WindowProc;
-        _subclassed = SetWindowSubclass(hwnd, _subclassProc, SubclassId, 0);
+        _subclassed = NativeMethods.SetWindowSubclass(hwnd, _subclassProc, SubclassId, 0);
         if (!_subclassed)
             _logger.LogWarning("Could not subclass the window; global hotkeys will not fire");
     }
@@ -104,7 +104,7 @@ public sealed class GlobalHotkeyManager : IDisposable
             return 0;
         }
 
-        return DefSubclassProc(hwnd, msg, wParam, lParam);
+        return NativeMethods.DefSubclassProc(hwnd, msg, wParam, lParam);
     }
 
     public void Dispose()
@@ -113,10 +113,8 @@ public sealed class GlobalHotkeyManager : IDisposable
         _disposed = true;
         UnregisterHotkeys();
         if (_subclassed)
-            RemoveWindowSubclass(_hwnd, _subclassProc, SubclassId);
+            NativeMethods.RemoveWindowSubclass(_hwnd, _subclassProc, SubclassId);
     }
-
-    private delegate nint SubclassProc(nint hwnd, uint msg, nuint wParam, nint lParam, nuint subclassId, nuint refData);
 
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -125,15 +123,4 @@ public sealed class GlobalHotkeyManager : IDisposable
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool UnregisterHotKey(nint hWnd, int id);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hWnd, SubclassProc pfnSubclass, nuint uIdSubclass, nuint dwRefData);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveWindowSubclass(nint hWnd, SubclassProc pfnSubclass, nuint uIdSubclass);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hWnd, uint uMsg, nuint wParam, nint lParam);
 }
