@@ -272,6 +272,7 @@ public partial class App : Application
         services.AddLogging(builder =>
         {
             builder.AddProvider(new FileLoggerProvider(logPath));
+            builder.AddProvider(new DebugLoggerProvider());
             // Sentry is only attached as a logging sink here, and InitializeSdk is false so this
             // does not initialise the SDK.
             builder.AddSentry(o => o.InitializeSdk = false);

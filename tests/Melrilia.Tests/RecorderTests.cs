@@ -203,7 +203,8 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
         var flags = new FeatureFlagsService(api, config, NullLogger<FeatureFlagsService>.Instance);
         var settings = new SettingsService { CountDownEnabled = false };
         var sources = await SourcesAsync();
-        var preferred = new RKUserPreferred(sources, new NoPreferences(), NullLogger<RKUserPreferred>.Instance);
+        var preferred = new RKUserPreferred(sources,
+            new SettingsPreferenceStore(settings, NullLogger<SettingsPreferenceStore>.Instance), NullLogger<RKUserPreferred>.Instance);
         var uploader = new Uploader(api, new UploadInspectorState(), NullLogger<Uploader>.Instance);
         var recorder = new MelriliaRecorder(NullLogger<MelriliaRecorder>.Instance, NullLoggerFactory.Instance,
             sources, preferred, api, config, settings, flags, uploader);
@@ -237,15 +238,5 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
         for (var i = 0; i < 200 && !condition(); i++)
             await Task.Delay(50);
         Assert.True(condition());
-    }
-
-    private sealed class NoPreferences : IPreferenceStore
-    {
-        public IReadOnlyList<string>? ReadCameraIds() => null;
-        public void WriteCameraIds(IReadOnlyList<string> ids) { }
-        public IReadOnlyList<string>? ReadMicrophoneIds() => null;
-        public void WriteMicrophoneIds(IReadOnlyList<string> ids) { }
-        public IReadOnlyList<DisplayPreference>? ReadDisplayPreferences() => null;
-        public void WriteDisplayPreferences(IReadOnlyList<DisplayPreference> prefs) { }
     }
 }
