@@ -197,6 +197,7 @@ public sealed partial class MainWindow : Window
         // IsAuthenticated is checked after the link has been handled.
         if (restored || (_authService != null && _authService.IsAuthenticated))
         {
+            await AdoptServerQuickModeAsync();
             UpdateAuthUI(true);
             await InitializeDevicesAsync();
         }

@@ -450,6 +450,8 @@ public sealed partial class MainWindow : Window
     {
         _multiClipEnabled = _featureFlags?.MultiClipEnabled ?? false;
         ApplyAnimatedCursorGate();
+        // The pause hotkey is registered only while pausing is allowed.
+        ReapplyHotkeys();
         if (_recorder.State == RecordingState.Idle)
             ApplyWindowCaptureGate();
         PopulateDeviceFlyouts();

@@ -149,7 +149,15 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
     [InlineData("creator", IdleReason.Failed)]
     public async Task StartThatTheServiceRejectsEndsIdle(string role, IdleReason reason)
     {
-        var (recorder, _, _) = await CreateAsync($"{role}-rejected@example.com", role);
+        var (recorder, api, settings) = await CreateAsync($"{role}-rejected@example.com", role);
+        string? savedId = null;
+        if (role == "creator")
+        {
+            settings.QuickMode = true;
+            await recorder.StartRecordingAsync(await SettingsAsync());
+            await recorder.StopRecordingAsync();
+            savedId = recorder.ActiveSession!.Id;
+        }
         // The creator's start fails on a story the service doesn't know.
         recorder.SetStoryTarget(new StoryTarget.AddClip("story_unknown", 1, "Gone", null));
 
@@ -157,6 +165,12 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
 
         Assert.Equal((RecordingState.Idle, reason), (recorder.State, recorder.IdleReason));
         Assert.Null(recorder.ActiveSession);
+        if (savedId is not null)
+        {
+            // The earlier recording is still on the service, completed.
+            var again = await Assert.ThrowsAsync<MelriliaApiException>(() => api.CompleteRecordingAsync(savedId));
+            Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+        }
         // Only a failure is an error; a refusal keeps the target, a failure starts a new story.
         Assert.Equal(reason == IdleReason.Failed, recorder.ErrorMessage is not null);
         Assert.Equal(reason == IdleReason.Failed, recorder.CurrentTarget is StoryTarget.New);

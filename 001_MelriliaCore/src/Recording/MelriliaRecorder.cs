@@ -137,6 +137,8 @@ public sealed class MelriliaRecorder : IRecorder
         }
 
         _currentSettings = settings;
+        // A failed start discards only the session it created, never the last saved one.
+        _activeSession = null;
         _sessionTarget = _currentTarget;
         _pendingTarget = null;
         _recorded.Reset();
