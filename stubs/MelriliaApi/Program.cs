@@ -1,7 +1,9 @@
 // Stand-in for the Melrilia web service and its sign-in service (the real ones can't be had here):
 // an in-memory ASP.NET Core minimal API answering the calls MelriliaApiClient makes, plus plain
-// web pages. Its login page issues a token for any e-mail and shows the melrilia://auth link.
-// PUT /stub/flags/{name} (JSON value) sets a feature flag so a run or a test can change them.
+// web pages. Its login page issues a token for any e-mail and shows the melrilia://auth link; an
+// optional workspace name there adds the user to that shared workspace. /account shows the user.
+// PUT /stub/flags/{name} (JSON value) sets a feature flag so a run or a test can change them;
+// POST /stub/role-requests/approve ({"email", "role"}) approves a pending role request.
 // Run: dotnet run --project stubs/MelriliaApi -- --urls http://127.0.0.1:5080
 using System.Net;
 using System.Text.Json;
@@ -93,6 +95,15 @@ public static class Program
             return Results.NoContent();
         });
 
+        // Stands in for an admin approving the request on the web.
+        app.MapPost("/stub/role-requests/approve", async (HttpContext ctx, Store store) =>
+        {
+            var body = await ReadJsonAsync(ctx.Request);
+            if (OptionalString(body, "email") is not { } email || OptionalString(body, "role") is not { } role)
+                return Error(400, "bad_request", "email, role");
+            return store.ApproveRoleRequest(email, role) is null ? Error(404, "not_found", "pending_request") : Results.NoContent();
+        });
+
         // Web pages. The browser is known by the cookie the login page sets.
         foreach (var path in new[] { "/desktop/login", "/desktop/signup" })
         {
@@ -105,7 +116,7 @@ public static class Program
                 if (!email.Contains('@')) return LoginPage(path, "Enter an e-mail address.");
                 if (role is not (Store.Creator or Store.Viewer)) return LoginPage(path, "Unknown role.");
 
-                var (user, token) = store.IssueToken(email, role);
+                var (user, token) = store.IssueToken(email, role, form["workspace"].ToString().Trim());
                 ctx.Response.Cookies.Append(WebCookie, token, new CookieOptions { HttpOnly = true });
                 return AppLinkPage($"Signed in as {user.Email} ({user.Role})", token);
             });
@@ -125,6 +136,14 @@ public static class Program
                 return Page("Workspace not found", "<p>You are not a member of that workspace.</p>", 404);
             // The app learns the new workspace by signing in again with the browser's token.
             return AppLinkPage($"Switched to {org.DisplayName}", ctx.Request.Cookies[WebCookie]!);
+        });
+
+        app.MapGet("/account", (HttpContext ctx, Store store) =>
+        {
+            if (WebUser(ctx, store) is not { } user) return SignInFirst();
+            var orgs = string.Concat(store.OrgsOf(user).Select(o =>
+                $"<li>{Enc(o.DisplayName)}{(o.Id == user.CurrentOrgId ? " (current)" : "")}</li>"));
+            return Page("Account", $"<p>E-mail: {Enc(user.Email)}</p><p>Role: {Enc(user.Role)}</p><h2>Workspaces</h2><ul>{orgs}</ul>");
         });
 
         app.MapGet("/videos", (HttpContext ctx, Store store, string? session) =>
@@ -201,6 +220,7 @@ public static class Program
             (problem is null ? "" : $"<p>{Enc(problem)}</p>") +
             $"<form method=\"post\" action=\"{path}\"><label>E-mail <input name=\"email\" type=\"email\" required></label> " +
             "<label>Role <select name=\"role\"><option>creator</option><option>viewer</option></select></label> " +
+            "<label>Workspace (optional) <input name=\"workspace\"></label> " +
             "<button type=\"submit\">Continue</button></form>",
             problem is null ? 200 : 400);
 

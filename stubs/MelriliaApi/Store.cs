@@ -1,6 +1,7 @@
 // Stand-in for the Melrilia web service (and its sign-in service): the in-memory state behind the
-// endpoints in Program.cs. Users, orgs, tokens, flags, role requests, recordings with their files
-// and stories live here for the life of the process; every answer is computed from them.
+// endpoints in Program.cs. Users, orgs (personal, and shared ones by name), tokens, flags, role
+// requests, recordings with their files and stories live here for the life of the process; every
+// answer is computed from them.
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -59,6 +60,8 @@ public sealed class Store
     private readonly object _gate = new();
     private readonly Dictionary<string, StubUser> _users = new(StringComparer.Ordinal);
     private readonly Dictionary<string, StubOrg> _orgs = new(StringComparer.Ordinal);
+    // Shared workspaces by name, kept apart from personal orgs so naming one never joins someone's own.
+    private readonly Dictionary<string, string> _workspaces = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _tokens = new(StringComparer.Ordinal);
     private readonly Dictionary<string, JsonElement> _flags = new(StringComparer.Ordinal);
     private readonly Dictionary<(string UserId, string Role), StubRoleRequest> _roleRequests = new();
@@ -68,8 +71,11 @@ public sealed class Store
 
     private string NewId(string prefix) => $"{prefix}{Interlocked.Increment(ref _nextId)}";
 
-    /// <summary>Signs in (or up) the e-mail with the role: the user and a personal org are created on first use.</summary>
-    public (StubUser User, string Token) IssueToken(string email, string role)
+    /// <summary>
+    /// Signs in (or up) the e-mail with the role: the user and a personal org are created on first use.
+    /// A workspace name makes the user a member of that shared workspace, created when first named.
+    /// </summary>
+    public (StubUser User, string Token) IssueToken(string email, string role, string? workspace = null)
     {
         lock (_gate)
         {
@@ -85,6 +91,17 @@ public sealed class Store
             }
 
             user.Role = role;
+            if (workspace is { Length: > 0 })
+            {
+                if (!_workspaces.TryGetValue(workspace, out var orgId))
+                {
+                    var org = new StubOrg(NewId("org_"), workspace);
+                    _orgs[org.Id] = org;
+                    _workspaces[workspace] = orgId = org.Id;
+                }
+                if (!user.OrgIds.Contains(orgId)) user.OrgIds.Add(orgId);
+            }
+
             var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_');
             _tokens[token] = user.Id;
             return (user, token);
@@ -155,6 +172,19 @@ public sealed class Store
             var request = new StubRoleRequest("pending", role, DateTimeOffset.UtcNow.ToString("O"));
             _roleRequests[(user.Id, role)] = request;
             return request;
+        }
+    }
+
+    /// <summary>Approves the e-mail's pending request for the role and gives the user that role; null when there is none.</summary>
+    public StubRoleRequest? ApproveRoleRequest(string email, string role)
+    {
+        lock (_gate)
+        {
+            var user = _users.Values.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
+            if (user is null || !_roleRequests.TryGetValue((user.Id, role), out var request) || request.Status != "pending")
+                return null;
+            user.Role = role;
+            return _roleRequests[(user.Id, role)] = request with { Status = "approved" };
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using RecordKit.Sources;
 using Melrilia.Core.Api;
@@ -120,6 +121,57 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
         Assert.Equal([later], changes);
     }
 
+    [Fact]
+    public async Task CameraStallEndsTheRecordingAndKeepsTheClipInItsStory()
+    {
+        var (recorder, _, _) = await CreateAsync("stall@example.com");
+        Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", "stall@0.2");
+        try
+        {
+            await recorder.StartRecordingAsync(await SettingsAsync());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", null);
+        }
+        await WaitUntilAsync(() => recorder.State == RecordingState.Idle);
+
+        Assert.Equal(IdleReason.StallMidRecording, recorder.IdleReason);
+        Assert.NotNull(recorder.LastStall);
+        Assert.NotNull(recorder.ErrorMessage);
+        // The service made a story of the tracks recorded up to the stall.
+        var story = Assert.IsType<StoryTarget.AddClip>(recorder.CurrentTarget);
+        Assert.Equal(1, story.SceneCount);
+        Assert.True(story.Duration >= TimeSpan.FromMilliseconds(200));
+    }
+
+    [Fact]
+    public async Task DeviceWarningsFollowRecordedTimeAndClearWhenIdle()
+    {
+        var (recorder, _, _) = await CreateAsync("warnings@example.com");
+        Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", "micDegraded@0.2,performance@0.2");
+        try
+        {
+            await recorder.StartRecordingAsync(await SettingsAsync());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", null);
+        }
+
+        // Paused, recorded time stands still and so does the schedule.
+        recorder.PauseRecording();
+        await Task.Delay(300);
+        Assert.False(recorder.MicDegraded);
+        recorder.ResumeRecording();
+        await WaitUntilAsync(() => recorder.MicDegraded && recorder.PerformanceWarning is not null);
+        Assert.Equal(RecordingState.Recording, recorder.State);
+        await recorder.StopRecordingAsync();
+
+        Assert.False(recorder.MicDegraded);
+        Assert.Null(recorder.PerformanceWarning);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -174,6 +226,23 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
         // Only a failure is an error; a refusal keeps the target, a failure starts a new story.
         Assert.Equal(reason == IdleReason.Failed, recorder.ErrorMessage is not null);
         Assert.Equal(reason == IdleReason.Failed, recorder.CurrentTarget is StoryTarget.New);
+    }
+
+    [Fact]
+    public async Task ApprovedViewerRequestLetsTheRecorderRecord()
+    {
+        var (recorder, api, _) = await CreateAsync("approved@example.com", "viewer");
+        var roles = new RoleRequestClient(api, NullLogger<RoleRequestClient>.Instance);
+        await roles.RequestAsync("creator");
+        using var approve = await _server.Http.PostAsync("/stub/role-requests/approve",
+            JsonContent.Create(new { email = "approved@example.com", role = "creator" }));
+        approve.EnsureSuccessStatusCode();
+        Assert.Equal(RoleRequestState.Approved, await roles.GetStateAsync("creator"));
+
+        await recorder.StartRecordingAsync(await SettingsAsync());
+
+        Assert.Equal(RecordingState.Recording, recorder.State);
+        await recorder.StopRecordingAsync();
     }
 
     [Fact]

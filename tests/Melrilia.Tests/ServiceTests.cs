@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Melrilia.Core.Api;
 using Melrilia.Core.Configuration;
 using Melrilia.Core.Services;
@@ -26,10 +27,10 @@ public class ServiceTests : IClassFixture<StubServerFixture>
         return new Joined(api, tokens, flags, auth, new RoleRequestClient(api, NullLogger<RoleRequestClient>.Instance));
     }
 
-    private async Task<Joined> SignedInAsync(string email, string role = "creator")
+    private async Task<Joined> SignedInAsync(string email, string role = "creator", string? workspace = null)
     {
         var joined = Join(_server.CreateConfig());
-        await joined.Auth.SignInAsync(await _server.GetTokenAsync(email, role));
+        await joined.Auth.SignInAsync(await _server.GetTokenAsync(email, role, workspace));
         return joined;
     }
 
@@ -106,5 +107,18 @@ public class ServiceTests : IClassFixture<StubServerFixture>
 
         var ex = await Assert.ThrowsAsync<MelriliaApiException>(() => joined.Api.CreateRecordingAsync(null, null));
         Assert.True(ex.IsViewerRefusal);
+    }
+
+    [Fact]
+    public async Task SwitchPageLinkSignsInToTheOtherWorkspace()
+    {
+        var joined = await SignedInAsync("switch@example.com", workspace: "Switch team");
+        var other = Assert.Single(joined.Auth.Orgs!, o => o.Id != joined.Auth.CurrentUser!.OrgId);
+
+        // The fixture's client keeps the login page's cookie, as the browser does.
+        var page = await _server.Http.GetStringAsync(joined.Auth.GetSwitchWorkspaceUrl(other.Id));
+        await joined.Auth.SignInAsync(Uri.UnescapeDataString(Regex.Match(page, "melrilia://auth\\?token=([^\"<&]+)").Groups[1].Value));
+
+        Assert.Equal(other.Id, joined.Auth.CurrentUser!.OrgId);
     }
 }

@@ -125,10 +125,8 @@ public sealed class SettingsAndDevicesTests
     public async Task TogglesAndSelections_PersistAndAreRestoredOnTheNextLaunch()
     {
         var sources = await NewSourcesAsync();
-        var secondMic = new RKMicrophone { Id = "usb-mic", Name = "USB Microphone" };
-        var secondDisplay = new RKDisplay { Id = 2, SerialNumber = "SN2", Name = "Display 2" };
-        sources.Microphones.Current.Add(secondMic);
-        sources.Displays.Current.Add(secondDisplay);
+        var secondMic = sources.Microphones.Current[1];
+        var secondDisplay = sources.Displays.Current[1];
 
         var first = NewSelection(sources, FreshSettings());
         first.Selection.InitializeFromSettings();
@@ -141,18 +139,20 @@ public sealed class SettingsAndDevicesTests
         // Another launch: settings read from the file, preferences through a new RKUserPreferred.
         var next = NewSelection(sources, new SettingsService());
         next.Selection.InitializeFromSettings();
+        var recording = new MainWindowViewModel(next.Selection, next.Settings, sources, NewFeatureFlags())
+            .BuildRecordingSettings();
 
-        Assert.Same(secondMic, next.Selection.SelectedMic);
-        Assert.Same(secondDisplay, next.Selection.SelectedDisplay);
-        Assert.Null(next.Selection.SelectedCam);
+        Assert.Equal("standin-headset-mic", recording.MicrophoneId);
+        Assert.Same(secondDisplay, recording.CaptureSource);
+        Assert.Null(recording.CameraId);
         Assert.False(next.Settings.CamEnabled);
-        Assert.Equal(new[] { "usb-mic" }, next.Settings.PreferredMicrophones!);
+        Assert.Equal(new[] { "standin-headset-mic" }, next.Settings.PreferredMicrophones!);
 
         // Picking the first microphone again puts it in front; toggling off is remembered too.
         next.Selection.SelectMicrophone(sources.Microphones.Current[0]);
         next.Selection.ToggleMicrophone();
         var third = new SettingsService();
-        Assert.Equal(new[] { "standin-mic", "usb-mic" }, third.PreferredMicrophones!);
+        Assert.Equal(new[] { "standin-mic", "standin-headset-mic" }, third.PreferredMicrophones!);
         Assert.False(third.MicEnabled);
     }
 

@@ -36,10 +36,10 @@ public sealed class StubServerFixture : IDisposable
         new("test", BaseUrl, BaseUrl + "/api/desktop/flags", "token-test", "1");
 
     /// <summary>Signs in through the stand-in's login form and returns the token from its melrilia://auth link.</summary>
-    public async Task<string> GetTokenAsync(string email, string role = "creator")
+    public async Task<string> GetTokenAsync(string email, string role = "creator", string? workspace = null)
     {
         using var response = await Http.PostAsync("/desktop/login",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["role"] = role }));
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["role"] = role, ["workspace"] = workspace ?? "" }));
         response.EnsureSuccessStatusCode();
         var page = await response.Content.ReadAsStringAsync();
         var match = Regex.Match(page, "melrilia://auth\\?token=([^\"<&]+)");

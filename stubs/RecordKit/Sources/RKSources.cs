@@ -1,5 +1,6 @@
-// Stand-in for RecordKit's device sources: one display, one microphone, one camera and one
-// system-audio device, plus the top-level windows it is told about (added to Windows.Current).
+// Stand-in for RecordKit's device sources: two displays side by side, two microphones, two cameras
+// and one system-audio device, so a choice can be made, plus the top-level windows it is told about
+// (added to Windows.Current).
 using System.Collections.ObjectModel;
 using System.Drawing;
 using Microsoft.Extensions.Logging;
@@ -32,25 +33,39 @@ public sealed class RKSources
     /// <summary>Fills the device lists; calling it again resets them.</summary>
     public Task InitializeAsync()
     {
-        Fill(Microphones, new RKMicrophone { Id = "standin-mic", Name = "Microphone", Endpoint = "Stand-in input" });
-        Fill(Cameras, new RKCamera { Id = "standin-camera", Name = "Camera" });
-        Fill(Displays, new RKDisplay
-        {
-            Id = 1,
-            SerialNumber = "STANDIN-1",
-            Name = "Display 1",
-            Bounds = new Rectangle(0, 0, 1920, 1080),
-        });
+        Fill(Microphones,
+            new RKMicrophone { Id = "standin-mic", Name = "Microphone", Endpoint = "Stand-in input" },
+            new RKMicrophone { Id = "standin-headset-mic", Name = "Headset Microphone", Endpoint = "Stand-in headset" });
+        Fill(Cameras,
+            new RKCamera { Id = "standin-camera", Name = "Camera" },
+            new RKCamera { Id = "standin-usb-camera", Name = "USB Camera" });
+        Fill(Displays,
+            new RKDisplay
+            {
+                Id = 1,
+                SerialNumber = "STANDIN-1",
+                Name = "Display 1",
+                Bounds = new Rectangle(0, 0, 1920, 1080),
+            },
+            // To the right of the first.
+            new RKDisplay
+            {
+                Id = 2,
+                SerialNumber = "STANDIN-2",
+                Name = "Display 2",
+                Bounds = new Rectangle(1920, 0, 2560, 1440),
+            });
         Fill(SystemAudio, new RKSystemAudio { Id = "standin-speakers", Name = "Speakers" });
-        _logger.LogInformation("Stand-in sources ready: 1 display, 1 microphone, 1 camera, {Windows} window(s)",
+        _logger.LogInformation("Stand-in sources ready: 2 displays, 2 microphones, 2 cameras, {Windows} window(s)",
             Windows.Current.Count);
         return Task.CompletedTask;
     }
 
-    private static void Fill<T>(RKDeviceList<T> list, T device) where T : class
+    private static void Fill<T>(RKDeviceList<T> list, params T[] devices) where T : class
     {
         list.Current.Clear();
-        list.Current.Add(device);
+        foreach (var device in devices)
+            list.Current.Add(device);
     }
 }
 
