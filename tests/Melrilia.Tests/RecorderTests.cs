@@ -125,15 +125,7 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
     public async Task CameraStallEndsTheRecordingAndKeepsTheClipInItsStory()
     {
         var (recorder, _, _) = await CreateAsync("stall@example.com");
-        Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", "stall@0.2");
-        try
-        {
-            await recorder.StartRecordingAsync(await SettingsAsync());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", null);
-        }
+        await StartWithTroubleAsync(recorder, "stall@0.2");
         await WaitUntilAsync(() => recorder.State == RecordingState.Idle);
 
         Assert.Equal(IdleReason.StallMidRecording, recorder.IdleReason);
@@ -149,15 +141,7 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
     public async Task DeviceWarningsFollowRecordedTimeAndClearWhenIdle()
     {
         var (recorder, _, _) = await CreateAsync("warnings@example.com");
-        Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", "micDegraded@0.2,performance@0.2");
-        try
-        {
-            await recorder.StartRecordingAsync(await SettingsAsync());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", null);
-        }
+        await StartWithTroubleAsync(recorder, "micDegraded@0.2,performance@0.2");
 
         // Paused, recorded time stands still and so does the schedule.
         recorder.PauseRecording();
@@ -274,6 +258,20 @@ public sealed class RecorderTests : IClassFixture<StubServerFixture>
         using var updates = new UpdateService(NullLogger<UpdateService>.Instance, recorder);
 
         Assert.Equal(UpdateApplyResult.NoUpdate, updates.ApplyUpdateAndRestart());
+    }
+
+    // The stand-in reads its trouble schedule when recording starts.
+    private static async Task StartWithTroubleAsync(MelriliaRecorder recorder, string schedule)
+    {
+        Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", schedule);
+        try
+        {
+            await recorder.StartRecordingAsync(await SettingsAsync());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RECORDKIT_STANDIN_TROUBLE", null);
+        }
     }
 
     private async Task<(MelriliaRecorder Recorder, MelriliaApiClient Api, SettingsService Settings)> CreateAsync(
