@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using Melrilia.Core.Api;
 using Melrilia.Core.Configuration;
 using Melrilia.Core.Services;
@@ -117,7 +116,7 @@ public class ServiceTests : IClassFixture<StubServerFixture>
 
         // The fixture's client keeps the login page's cookie, as the browser does.
         var page = await _server.Http.GetStringAsync(joined.Auth.GetSwitchWorkspaceUrl(other.Id));
-        await joined.Auth.SignInAsync(Uri.UnescapeDataString(Regex.Match(page, "melrilia://auth\\?token=([^\"<&]+)").Groups[1].Value));
+        await joined.Auth.SignInAsync(StubServerFixture.TokenOnPage(page));
 
         Assert.Equal(other.Id, joined.Auth.CurrentUser!.OrgId);
     }

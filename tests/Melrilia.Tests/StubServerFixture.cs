@@ -41,9 +41,14 @@ public sealed class StubServerFixture : IDisposable
         using var response = await Http.PostAsync("/desktop/login",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["role"] = role, ["workspace"] = workspace ?? "" }));
         response.EnsureSuccessStatusCode();
-        var page = await response.Content.ReadAsStringAsync();
+        return TokenOnPage(await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>The token in a stand-in page's melrilia://auth link.</summary>
+    public static string TokenOnPage(string page)
+    {
         var match = Regex.Match(page, "melrilia://auth\\?token=([^\"<&]+)");
-        return match.Success ? Uri.UnescapeDataString(match.Groups[1].Value) : throw new InvalidOperationException("No token on the login page");
+        return match.Success ? Uri.UnescapeDataString(match.Groups[1].Value) : throw new InvalidOperationException("No token on the page");
     }
 
     /// <summary>Sets a feature flag on the stand-in; value is sent as JSON.</summary>
