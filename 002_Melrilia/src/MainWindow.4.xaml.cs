@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
         // If the window has no XamlRoot yet, or another dialog is already open, the answer is
         // "don't restart" rather than asking. This is needed because only one ContentDialog can be
         // open per XamlRoot at a time.
-        if (Content?.XamlRoot == null || _startOverDialog != null) return false;
+        if (Content?.XamlRoot == null || _startOverDialog != null || _restartRecordingDialog != null) return false;
 
         var dontAskAgain = new CheckBox { Content = "Don't ask again" };
         var panel = new StackPanel { Spacing = MiniGap };

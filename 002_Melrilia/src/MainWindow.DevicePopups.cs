@@ -676,7 +676,8 @@ public sealed partial class MainWindow : Window
         AccountProfilePanel.UpdateLayout();
 
         var buttonBounds = AccountButton.TransformToVisual(Content).TransformBounds(new Windows.Foundation.Rect(0, 0, AccountButton.ActualWidth, AccountButton.ActualHeight));
-        var windowBounds = new Windows.Foundation.Point(AppWindow.Position.X, AppWindow.Position.Y);
+        // Popup offsets are relative to the window's content, so the window's origin is 0,0.
+        var windowBounds = new Windows.Foundation.Point(0, 0);
         var windowSize = new Windows.Foundation.Size(AppWindow.Size.Width, AppWindow.Size.Height);
 
         double popupWidth = Math.Max(AccountProfilePanel.ActualWidth, AccountProfilePanel.MinWidth > 0 ? AccountProfilePanel.MinWidth : AccountProfilePanel.Width);
@@ -694,7 +695,7 @@ public sealed partial class MainWindow : Window
 
         // The popup is clamped to a 12-pixel margin inside the window. The Max keeps the left
         // margin winning when the popup is wider than the window. For example, a window 400 wide
-        // at X=100 and a popup 280 wide give a range of 112 to 208.
+        // and a popup 280 wide give a range of 12 to 108.
         var maxLeft = Math.Max(windowBounds.X + 12, windowBounds.X + windowSize.Width - popupWidth - 12);
         popupLeft = Math.Min(Math.Max(popupLeft, windowBounds.X + 12), maxLeft);
 

@@ -38,8 +38,13 @@ public sealed partial class CaptionButtons : UserControl
   {
     // This also reflects SetButtonsVisible, which sets the same Visibility.
     get => MinimizeButton.Visibility == Visibility.Visible;
-    set => MinimizeButton.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+    set => MinimizeButton.Visibility = ( _showMinimizeButton = value ) ? Visibility.Visible : Visibility.Collapsed;
   }
+
+  /// <summary>
+  /// The last ShowMinimizeButton value, so SetButtonsVisible does not bring back a hidden minimize.
+  /// </summary>
+  private bool _showMinimizeButton = true;
 
   /// <summary>
   /// Glyph color used for the idle (non-hover) state. Defaults to white.
@@ -96,12 +101,15 @@ public sealed partial class CaptionButtons : UserControl
   public void SetButtonsVisible( bool visible )
   {
     var v = visible ? Visibility.Visible : Visibility.Collapsed;
-    MinimizeButton.Visibility = v;
+    MinimizeButton.Visibility = _showMinimizeButton ? v : Visibility.Collapsed;
     CloseButton.Visibility = v;
 
     if ( !visible )
     {
       _hovered.Clear();
+      // A tooltip still waiting out its hold delay would open over a hidden button.
+      CancelTimer( _showTimers, MinimizeButton );
+      CancelTimer( _showTimers, CloseButton );
       // This does nothing if no tooltip is open, so hiding while idle is harmless.
       FadeOutTooltip();
     }

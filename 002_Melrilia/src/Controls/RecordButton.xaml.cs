@@ -79,6 +79,9 @@ public sealed partial class RecordButton : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        // Loaded fires again when the control is re-added to the tree; the handlers and the glow
+        // are set up once.
+        if (_loaded) return;
         _loaded = true;
         _compositor = ElementCompositionPreview.GetElementVisual(this).Compositor;
         _rootVisual = ElementCompositionPreview.GetElementVisual(RootGrid);
@@ -125,8 +128,9 @@ public sealed partial class RecordButton : UserControl
     private void OnIsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
         // A disabled button is dimmed to 0.4 whatever its state. When enabled, a paused button
-        // that is not hovered stays at 0.7.
-        RootGrid.Opacity = IsEnabled ? (IsPaused && !_isHovering ? 0.7 : 1.0) : 0.4;
+        // that is not hovered stays at 0.7. Once loaded, the opacity goes on the composition
+        // visual that holds the pause opacity, so the two are not multiplied.
+        ApplyPauseState(animate: _loaded);
     }
 
     // ── Dependency property callbacks ─────────────────────────────────────
@@ -212,11 +216,15 @@ public sealed partial class RecordButton : UserControl
             _rootVisual.StartAnimation("Scale.X", springAnim);
             _rootVisual.StartAnimation("Scale.Y", springAnim);
             AnimateOpacity(targetOpacity);
+            // Values set before Loaded sit on the XAML layer; they are reset so only the
+            // composition visual holds the pause state.
+            RootTransform.ScaleX = RootTransform.ScaleY = 1;
+            RootGrid.Opacity = 1;
         }
         else
         {
             // The non-animated path sets XAML properties, while the animated path drives the
-            // composition visual. Both layers end up multiplied together.
+            // composition visual and resets these.
             RootTransform.ScaleX = targetScale;
             RootTransform.ScaleY = targetScale;
             RootGrid.Opacity = targetOpacity;

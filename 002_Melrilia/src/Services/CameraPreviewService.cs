@@ -852,6 +852,11 @@ public class CameraPreviewService : IDisposable
                 HandleCameraError(ex);
             }
 
+            // A capture that failed before it was published is not seen by the teardown.
+            if (capture != null && !ReferenceEquals(_previewCapture, capture))
+            {
+                try { capture.Dispose(); } catch { }
+            }
             // Teardown comes last: the fault fields it clears are read above, and the retry timer
             // started by ShowRetryablePanel survives it.
             await StopPreviewCore();
