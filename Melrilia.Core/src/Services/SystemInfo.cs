@@ -28,12 +28,11 @@ public static class SystemInfo
     public static void LogSnapshot(ILogger logger, string? diskPath = null)
     {
         using var proc = Process.GetCurrentProcess();
-        var avers = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "unknown";
+        var appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "unknown";
         // TickCount64 counts milliseconds since the system started, so this is machine uptime, not
         // process uptime.
         var uptime = TimeSpan.FromMilliseconds(Environment.TickCount64);
-        var gcInfo = GC.GetGCMemoryInfo();
-        var total = gcInfo.TotalAvailableMemoryBytes;
+        var total = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
         var os = ReadOsInfo();
 
         // These defaults stay in the log when the WinRT power API throws. A battery value of -1
@@ -98,7 +97,7 @@ public static class SystemInfo
             total, FormatBytes(total),
             proc.WorkingSet64, FormatBytes(proc.WorkingSet64),
             proc.ProcessName, proc.Id,
-            avers,
+            appVersion,
             uptime,
             energy,
             batt,
@@ -229,8 +228,7 @@ public static class SystemInfo
             // Passing a zero length and no buffer only probes for a package. A packaged process
             // gets a buffer-too-small result rather than success, so the return value is compared
             // only against the no-package code.
-            var rc = GetCurrentPackageFullName(ref len, null);
-            return rc != APPMODEL_ERROR_NO_PACKAGE;
+            return GetCurrentPackageFullName(ref len, null) != APPMODEL_ERROR_NO_PACKAGE;
         }
         catch { return false; }
     }
@@ -256,12 +254,12 @@ public static class SystemInfo
     private static string FormatBytes(long bytes)
     {
         if (bytes < 0) return "-";
-        string[] u = { "B", "KB", "MB", "GB", "TB" };
-        double v = bytes;
+        string[] units = { "B", "KB", "MB", "GB", "TB" };
+        double size = bytes;
         int i = 0;
         // For example, 1536 gives "1.5 KB". Units stop at TB, so 2048 TB prints as "2048.0 TB".
-        while (v >= 1024 && i < u.Length - 1) { v /= 1024; i++; }
-        return $"{v:F1} {u[i]}";
+        while (size >= 1024 && i < units.Length - 1) { size /= 1024; i++; }
+        return $"{size:F1} {units[i]}";
     }
 
     private record OsInfo(string? ProductName, string? EditionId, string? InstallationType, string? DisplayVersion, string? FullBuild);
