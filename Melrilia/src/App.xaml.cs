@@ -67,8 +67,8 @@ public partial class App : Application
         Services = ConfigureServices();
 
         // Log a startup snapshot of the system.
-        var sysInfo = Services.GetRequiredService<ILogger<App>>();
-        Melrilia.Core.Services.SystemInfo.LogSnapshot(sysInfo, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        var logger = Services.GetRequiredService<ILogger<App>>();
+        Melrilia.Core.Services.SystemInfo.LogSnapshot(logger, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
 
         // Log the active server profile.
         var cfg = Services.GetRequiredService<MelriliaConfig>();

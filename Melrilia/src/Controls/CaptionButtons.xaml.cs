@@ -100,9 +100,9 @@ public sealed partial class CaptionButtons : UserControl
   /// </summary>
   public void SetButtonsVisible( bool visible )
   {
-    var v = visible ? Visibility.Visible : Visibility.Collapsed;
-    MinimizeButton.Visibility = _showMinimizeButton ? v : Visibility.Collapsed;
-    CloseButton.Visibility = v;
+    var visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+    MinimizeButton.Visibility = _showMinimizeButton ? visibility : Visibility.Collapsed;
+    CloseButton.Visibility = visibility;
 
     if ( !visible )
     {

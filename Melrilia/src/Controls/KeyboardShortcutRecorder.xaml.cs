@@ -89,12 +89,12 @@ public sealed partial class KeyboardShortcutRecorder : UserControl
             return;
         }
 
-        var has = _binding != null;
-        RecordButton.Content = has ? HotkeyDisplay.Describe(_binding!) : "Add shortcut";
+        var hasBinding = _binding != null;
+        RecordButton.Content = hasBinding ? HotkeyDisplay.Describe(_binding!) : "Add shortcut";
         // The wider right padding (26 instead of 10) keeps the text clear of the 20-wide clear
         // button laid over the button's right edge.
-        RecordButton.Padding = has ? ClearVisiblePadding : NormalPadding;
-        ClearButton.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+        RecordButton.Padding = hasBinding ? ClearVisiblePadding : NormalPadding;
+        ClearButton.Visibility = hasBinding ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void RecordButton_Click(object sender, RoutedEventArgs e)
@@ -195,11 +195,11 @@ public sealed partial class KeyboardShortcutRecorder : UserControl
         return InputKeyboardSource.GetKeyStateForCurrentThread(vk).HasFlag(CoreVirtualKeyStates.Down);
     }
 
-    private static int CountModifiers(HotkeyModifiers m)
+    private static int CountModifiers(HotkeyModifiers modifiers)
     {
         // Counts the set flags, assuming each HotkeyModifiers member is one distinct bit.
         // Control|Alt gives 2.
-        return System.Numerics.BitOperations.PopCount((uint)m);
+        return System.Numerics.BitOperations.PopCount((uint)modifiers);
     }
 
     private static bool IsModifierKey(VirtualKey key)

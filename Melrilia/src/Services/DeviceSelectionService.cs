@@ -259,10 +259,10 @@ public partial class DeviceSelectionService : ObservableObject
         // the OS for an unrelated window), the user's target is
         // gone — collapse to the display.
         return !IsWindow(window.Handle)
-            || CurrentProcessId(window.Handle) != window.ProcessId;
+            || WindowProcessId(window.Handle) != window.ProcessId;
     }
 
-    private static uint CurrentProcessId(nint hwnd)
+    private static uint WindowProcessId(nint hwnd)
     {
         GetWindowThreadProcessId(hwnd, out var pid);
         return pid;

@@ -80,7 +80,7 @@ public sealed class MainWindowViewModel
     public RecordingSettings BuildRecordingSettings()
     {
         var micId = SelectedMic?.Id;
-        var mic = micId is null ? null : Settings.MicrophoneSettingsFor(micId);
+        var micSettings = micId is null ? null : Settings.MicrophoneSettingsFor(micId);
         return new RecordingSettings
         {
             CaptureSource = CaptureType == ScreenCaptureType.Window ? SelectedWindow : SelectedDisplay,
@@ -95,7 +95,7 @@ public sealed class MainWindowViewModel
             CursorMode = CursorModes.Resolve(Settings.CursorMode, _featureFlags.AnimatedCursorEnabled),
             Keystrokes = SettingsService.ResolveKeystrokes(_featureFlags.KeyboardRecordingEnabled, Settings.Keystrokes),
             // The entry keeps the delay in seconds.
-            AudioDelay = mic is { AudioDelayEnabled: true } ? TimeSpan.FromSeconds(mic.AudioDelay) : TimeSpan.Zero,
+            AudioDelay = micSettings is { AudioDelayEnabled: true } ? TimeSpan.FromSeconds(micSettings.AudioDelay) : TimeSpan.Zero,
         };
     }
 }
