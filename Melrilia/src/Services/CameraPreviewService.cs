@@ -1412,7 +1412,7 @@ public class CameraPreviewService : IDisposable
         // Drops frames from a reader already replaced or detached but still delivering.
         if (sender != _previewReader) return;
 
-        SoftwareBitmap? xrgb = null;
+        SoftwareBitmap? bgra8 = null;
         try
         {
             using var rawFrame = sender.TryAcquireLatestFrame();
@@ -1439,27 +1439,27 @@ public class CameraPreviewService : IDisposable
 
             // The converted copy is owned here and disposed on every path below; the source bitmap
             // belongs to the disposed frame.
-            xrgb = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+            bgra8 = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Preview FrameArrived: failed to acquire/convert frame");
-            xrgb?.Dispose();
+            bgra8?.Dispose();
             return;
         }
 
         try
         {
-            if (!PresentBgra8ToSwapChain(xrgb!))
+            if (!PresentBgra8ToSwapChain(bgra8!))
             {
                 // A false return also covers a missing swap chain or a failed present; the helper
                 // itself filters those out before logging.
-                LogFrameSizeMismatchOnce(xrgb!.PixelWidth, xrgb.PixelHeight);
+                LogFrameSizeMismatchOnce(bgra8!.PixelWidth, bgra8.PixelHeight);
                 return;
             }
             RevealPreviewSurfaceOnce();
         }
-        finally { xrgb!.Dispose(); }
+        finally { bgra8!.Dispose(); }
     }
 
     /// <summary>

@@ -375,8 +375,8 @@ public sealed partial class SettingsPanel : UserControl
 
         // The returned list holds the actions whose hotkeys could not be registered. If it contains
         // this recorder's action, the combination was taken elsewhere.
-        var activeActions = ReapplyHotkeysRequested?.Invoke();
-        if (activeActions is not null && activeActions.Contains(recorder.Action))
+        var failedActions = ReapplyHotkeysRequested?.Invoke();
+        if (failedActions is not null && failedActions.Contains(recorder.Action))
         {
             recorder.SetStatus("This combo is already in use by another app.");
         }
@@ -537,11 +537,11 @@ public sealed partial class SettingsPanel : UserControl
     {
         if (_settings is null) return;
 
-        var hevmAvail = _settings.HevcHardwareAvailable;
+        var hevcAvail = _settings.HevcHardwareAvailable;
         var h264Avail = _settings.H264HardwareAvailable;
         // An encoder item is disabled only when the probe has reported false. Null, meaning not
         // probed yet, leaves the item selectable.
-        HevcEncoderItem.IsEnabled = !(hevmAvail == false);
+        HevcEncoderItem.IsEnabled = !(hevcAvail == false);
         H264EncoderItem.IsEnabled = !(h264Avail == false);
 
         SelectEncoderComboByTag(_settings.VideoEncoder);
@@ -571,9 +571,9 @@ public sealed partial class SettingsPanel : UserControl
     private void UpdateEncoderResolvedText()
     {
         if (_settings is null) return;
-        var hevmAvail = _settings.VideoEncoder == VideoEncoderSelection.Hevc && _settings.HevcHardwareAvailable == false;
-        var h264Avail = _settings.VideoEncoder == VideoEncoderSelection.H264 && _settings.H264HardwareAvailable == false;
-        var unavailable = hevmAvail || h264Avail;
+        var hevcUnavailable = _settings.VideoEncoder == VideoEncoderSelection.Hevc && _settings.HevcHardwareAvailable == false;
+        var h264Unavailable = _settings.VideoEncoder == VideoEncoderSelection.H264 && _settings.H264HardwareAvailable == false;
+        var unavailable = hevcUnavailable || h264Unavailable;
 
         if (_settings.VideoEncoder == VideoEncoderSelection.Auto)
         {

@@ -211,9 +211,9 @@ internal sealed class DisplayHighlightWindow : IDisposable
     /// </summary>
     private void Paint()
     {
-        var ib = _display.Bounds;
-        var width = ib.Width;
-        var height = ib.Height;
+        var bounds = _display.Bounds;
+        var width = bounds.Width;
+        var height = bounds.Height;
         // A zero or negative size would make CreateDIBSection fail, so nothing is painted and the
         // window keeps its last contents.
         if (width <= 0 || height <= 0) return;
