@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Spacing = 8
+            Spacing = MiniGap
         };
         buttonPanel.Children.Add(laterButton);
         buttonPanel.Children.Add(restartButton);

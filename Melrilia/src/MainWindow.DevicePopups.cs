@@ -330,10 +330,9 @@ public sealed partial class MainWindow : Window
         }
 
         var level = ParseQualityTag(tag);
-        var oldCamera = _viewModel.Settings.CameraQualityLevel;
         _logger.LogInformation(
             "User changed camera quality via QuickPreferences: {Old} → {New}",
-            oldCamera, level);
+            _viewModel.Settings.CameraQualityLevel, level);
         _viewModel.Settings.CameraQualityLevel = level;
         CameraQualityLabel.Text = level.GetCameraCompactLabel();
         _viewModel.Settings.Save();
@@ -455,11 +454,11 @@ public sealed partial class MainWindow : Window
     {
         if (_viewModel == null) return;
 
-        var bidirectional = SystemAudioButton.IsChecked == true;
-        _viewModel.Settings.CapturesAudio = bidirectional;
+        var capturesAudio = SystemAudioButton.IsChecked == true;
+        _viewModel.Settings.CapturesAudio = capturesAudio;
 
-        SystemAudioIcon.Glyph = bidirectional ? "\uE767" : "\uE74F";
-        SystemAudioIcon.Opacity = bidirectional ? 1.0 : 0.5;
+        SystemAudioIcon.Glyph = capturesAudio ? "\uE767" : "\uE74F";
+        SystemAudioIcon.Opacity = capturesAudio ? 1.0 : 0.5;
 
         _viewModel.Settings.Save();
     }
@@ -677,7 +676,7 @@ public sealed partial class MainWindow : Window
 
         var buttonBounds = AccountButton.TransformToVisual(Content).TransformBounds(new Windows.Foundation.Rect(0, 0, AccountButton.ActualWidth, AccountButton.ActualHeight));
         // Popup offsets are relative to the window's content, so the window's origin is 0,0.
-        var windowBounds = new Windows.Foundation.Point(0, 0);
+        var windowOrigin = new Windows.Foundation.Point(0, 0);
         var windowSize = new Windows.Foundation.Size(AppWindow.Size.Width, AppWindow.Size.Height);
 
         double popupWidth = Math.Max(AccountProfilePanel.ActualWidth, AccountProfilePanel.MinWidth > 0 ? AccountProfilePanel.MinWidth : AccountProfilePanel.Width);
@@ -690,17 +689,17 @@ public sealed partial class MainWindow : Window
 
         // The popup's right edge lines up with the account button's right edge, 12 below the
         // button.
-        var popupLeft = windowBounds.X + buttonBounds.Right - popupWidth;
-        var popupTop = windowBounds.Y + buttonBounds.Bottom + 12;
+        var popupLeft = windowOrigin.X + buttonBounds.Right - popupWidth;
+        var popupTop = windowOrigin.Y + buttonBounds.Bottom + 12;
 
         // The popup is clamped to a 12-pixel margin inside the window. The Max keeps the left
         // margin winning when the popup is wider than the window. For example, a window 400 wide
         // and a popup 280 wide give a range of 12 to 108.
-        var maxLeft = Math.Max(windowBounds.X + 12, windowBounds.X + windowSize.Width - popupWidth - 12);
-        popupLeft = Math.Min(Math.Max(popupLeft, windowBounds.X + 12), maxLeft);
+        var maxLeft = Math.Max(windowOrigin.X + 12, windowOrigin.X + windowSize.Width - popupWidth - 12);
+        popupLeft = Math.Min(Math.Max(popupLeft, windowOrigin.X + 12), maxLeft);
 
-        var maxTop = Math.Max(windowBounds.Y + 12, windowBounds.Y + windowSize.Height - popupHeight - 12);
-        popupTop = Math.Min(Math.Max(popupTop, windowBounds.Y + 12), maxTop);
+        var maxTop = Math.Max(windowOrigin.Y + 12, windowOrigin.Y + windowSize.Height - popupHeight - 12);
+        popupTop = Math.Min(Math.Max(popupTop, windowOrigin.Y + 12), maxTop);
 
         AccountProfilePopup.HorizontalOffset = popupLeft;
         AccountProfilePopup.VerticalOffset = popupTop;

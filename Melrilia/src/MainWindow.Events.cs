@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
     /// Reloads settings from storage before reading, so the frame reflects what was last saved
     /// rather than a stale in-memory copy.
     /// </summary>
-    private string LoadCursorFrame()
+    private string LoadWindowFrameSetting()
     {
         _viewModel.Settings.Load();
         return _viewModel.Settings.WindowFrame;
@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Saves right away, so the window frame survives even if the app exits without another save.
     /// </summary>
-    private void SaveCursorFrame(string frame)
+    private void SaveWindowFrameSetting(string frame)
     {
         _viewModel.Settings.WindowFrame = frame;
         _viewModel.Settings.Save();

@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window
         int defaultHeight = (int)Math.Round(DefaultHeightLogical * scale);
 
         // The frame is saved as "x,y,width,height" in physical pixels.
-        var parts = LoadCursorFrame().Split(',');
+        var parts = LoadWindowFrameSetting().Split(',');
         if (parts.Length != 4 ||
             !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var x) ||
             !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var y) ||
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
         if (_minimized) return;
         var pos = _appWindow.Position;
         var size = _appWindow.Size;
-        SaveCursorFrame(FormattableString.Invariant($"{pos.X},{pos.Y},{size.Width},{size.Height}"));
+        SaveWindowFrameSetting(FormattableString.Invariant($"{pos.X},{pos.Y},{size.Width},{size.Height}"));
     }
 
     private void OnAppWindowChanged(AppWindow sender, AppWindowChangedEventArgs args)

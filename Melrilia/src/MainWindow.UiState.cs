@@ -166,14 +166,14 @@ namespace Melrilia
 
             // True only when idle; device and quality controls are locked for the whole countdown
             // and recording.
-            var recordingActive = state == RecordingState.Idle;
-            MicButton.IsEnabled = recordingActive;
-            CamButton.IsEnabled = recordingActive;
-            ScreenButton.IsEnabled = recordingActive;
-            ScreenQualityButton.IsEnabled = recordingActive;
-            CameraQualityButton.IsEnabled = recordingActive;
-            CursorModeButton.IsEnabled = recordingActive;
-            SystemAudioButton.IsEnabled = recordingActive;
+            var controlsEnabled = state == RecordingState.Idle;
+            MicButton.IsEnabled = controlsEnabled;
+            CamButton.IsEnabled = controlsEnabled;
+            ScreenButton.IsEnabled = controlsEnabled;
+            ScreenQualityButton.IsEnabled = controlsEnabled;
+            CameraQualityButton.IsEnabled = controlsEnabled;
+            CursorModeButton.IsEnabled = controlsEnabled;
+            SystemAudioButton.IsEnabled = controlsEnabled;
 
             // Queued rather than called directly so the visibility changes above are laid out
             // before passthrough regions and mini sizing read them.
@@ -239,7 +239,7 @@ namespace Melrilia
                 // Leaving mini mode restores the remembered normal height, or 460 logical when
                 // none was recorded; if the window was never mini it keeps the pending or current
                 // height.
-                targetHeight = !_isMiniMode ? pendingHeight ?? size.Height : _normalHeightPhysical ?? (int)Math.Round(460 * scale);
+                targetHeight = !_isMiniMode ? pendingHeight ?? size.Height : _normalHeightPhysical ?? (int)Math.Round(DefaultHeightLogical * scale);
                 CameraPreview.Visibility = Visibility.Visible;
             }
 
@@ -264,7 +264,7 @@ namespace Melrilia
             }
             else
             {
-                _minWindowHeightLogical = 204;
+                _minWindowHeightLogical = WindowSizing.NormalMinHeight;
                 _maxWindowHeightLogical = 0;
             }
 
@@ -278,13 +278,13 @@ namespace Melrilia
             // Shrinking: resize after a short delay.
             if (targetHeight < size.Height)
             {
-                var fallback = DispatcherQueue.CreateTimer();
-                fallback.Interval = TimeSpan.FromMilliseconds(32);
-                fallback.IsRepeating = false;
+                var shrinkTimer = DispatcherQueue.CreateTimer();
+                shrinkTimer.Interval = TimeSpan.FromMilliseconds(32);
+                shrinkTimer.IsRepeating = false;
                 // Recorded before the delay so a call arriving within the 32 ms can pick up the
                 // height being applied.
                 _pendingHeightPhysical = heightPhys;
-                fallback.Tick += (t, _) =>
+                shrinkTimer.Tick += (t, _) =>
                 {
                     t.Stop();
                     if (generation != _miniResizeGeneration) return;
@@ -292,7 +292,7 @@ namespace Melrilia
                     _appWindow.MoveAndResize(rect);
                     if (!mini) _normalHeightPhysical = null;
                 };
-                fallback.Start();
+                shrinkTimer.Start();
                 return;
             }
 
@@ -384,14 +384,14 @@ namespace Melrilia
         private RectInt32 ClampToWorkArea(int x, int y, int w, int h)
         {
             var display = DisplayArea.GetFromWindowId(_appWindow!.Id, DisplayAreaFallback.Nearest);
-            var wa = display.WorkArea;
+            var workArea = display.WorkArea;
 
             // Right and bottom edges are clamped first, then left and top, so a window larger than
             // the work area ends up aligned to its top-left.
-            if (x + w > wa.X + wa.Width) x = wa.X + wa.Width - w;
-            if (x < wa.X) x = wa.X;
-            if (y + h > wa.Y + wa.Height) y = wa.Y + wa.Height - h;
-            if (y < wa.Y) y = wa.Y;
+            if (x + w > workArea.X + workArea.Width) x = workArea.X + workArea.Width - w;
+            if (x < workArea.X) x = workArea.X;
+            if (y + h > workArea.Y + workArea.Height) y = workArea.Y + workArea.Height - h;
+            if (y < workArea.Y) y = workArea.Y;
 
             return new RectInt32(x, y, w, h);
         }
